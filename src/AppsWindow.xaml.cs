@@ -57,7 +57,7 @@ namespace ClientVelvevo
         {
             base.OnLoaded();
             podService = ServiceLocator.Default.Resolve<IPodClient>();
-            TouchUtils.MousePointerDevice.RegisterEvents(MainGrid);
+            WhiteboardBase.TouchUtils.MousePointerDevice.RegisterEvents(MainGrid);
 
             this.MoveBelowCallingPoint(this.callingPoint);
             ListBoxApps.ItemTap += ListBoxApps_ItemTap;

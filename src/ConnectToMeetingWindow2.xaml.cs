@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using WhiteboardBase;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using WhiteboardBase.TouchUtils;
 using System.ComponentModel;

@@ -58,7 +58,7 @@ namespace ClientVelvevo
             base.OnLoaded();
             SearchPodAsync().Forget(true);
 
-            TouchUtils.MousePointerDevice.RegisterEvents(MainGrid);
+            WhiteboardBase.TouchUtils.MousePointerDevice.RegisterEvents(MainGrid);
 
             if (callingPoint.HasValue)
             {

@@ -62,7 +62,7 @@ namespace ClientVelvevo
         {
             base.OnLoaded();
 
-            TouchUtils.MousePointerDevice.RegisterEvents(this.MainGrid);
+            WhiteboardBase.TouchUtils.MousePointerDevice.RegisterEvents(this.MainGrid);
             MoveBelowCallingPoint(this.callingPoint);
             
         }

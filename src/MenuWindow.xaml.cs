@@ -104,7 +104,7 @@ namespace ClientVelvevo
 
             // These steps run only after load because SetPosition and HideFromTaskBar need the
             // native window handle.
-            TouchUtils.MousePointerDevice.RegisterEvents(this.MainGrid);
+            WhiteboardBase.TouchUtils.MousePointerDevice.RegisterEvents(this.MainGrid);
             this.SetPosition();
             this.ActivateApplicationCommands();
             HideFromTaskBar(this.Handle);

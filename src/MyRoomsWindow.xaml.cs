@@ -51,7 +51,7 @@ namespace ClientVelvevo
         protected override void OnLoaded()
         {
             base.OnLoaded();
-            TouchUtils.MousePointerDevice.RegisterEvents(MainGrid);
+            WhiteboardBase.TouchUtils.MousePointerDevice.RegisterEvents(MainGrid);
             MoveBelowCallingPoint(callingPoint);
             ListBoxRooms.ItemTap += ListBoxRooms_ItemTap;
             ListBoxFound.ItemTap += ListBoxFound_ItemTap;

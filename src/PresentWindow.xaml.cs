@@ -69,7 +69,7 @@ namespace ClientVelvevo
             podService.IsConnectedChanged -= PodService_IsConnectedChanged;
             podService.IsConnectedChanged += PodService_IsConnectedChanged;
 
-            TouchUtils.MousePointerDevice.RegisterEvents(this.MainGrid);
+            WhiteboardBase.TouchUtils.MousePointerDevice.RegisterEvents(this.MainGrid);
 
             // A default Point, (0,0), means no calling point was given, and the window keeps its
             // own position.

@@ -1,4 +1,3 @@
-using Artefact.Services;
 using ClientVelvevo.Services;
 using Newtonsoft.Json;
 using System;
