@@ -258,7 +258,8 @@ namespace ClientVelvevo
                 {
                     ServerUrl = url,
                     MeetingId = meetingId,
-                    PIN = pin
+                    PIN = pin,
+                    UserName = userName
                 };
 
                 // La primera vez que muestra el blocking la pantalla queda "visible" detrás por lo que se pone oculta mientras tiene la ventana de espera, una vez mostrado el blocking, se pone invisible y ya lo dejapara cuando se cierra

@@ -70,6 +70,12 @@ namespace ClientVelvevo
         protected override void OnUnloaded()
         {
             base.OnUnloaded();
+            // However the window is closed, edits that were not saved are undone; after a sign-out
+            // there is no user left to restore.
+            if (RmsService.Default.User != null)
+            {
+                CloseWindow();
+            }
         }
 
        /// <summary>
