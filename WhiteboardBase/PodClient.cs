@@ -137,6 +137,7 @@ namespace WhiteboardBase
                 this.state = null;
                 this.pollCTS = new CancellationTokenSource();
                 Raise(IsConnectedChanged, true);
+                await TryReadStateAsync();
                 PollAsync(this.pollCTS.Token).Forget(true);
                 return true;
             }

@@ -345,6 +345,7 @@ namespace ClientVelvevo
                 try
                 {
                     udpClient = new UdpClient();
+                    udpClient.EnableBroadcast = true;
                     udpClient.Client.Bind(new IPEndPoint(IPAddress.Parse(NetworkUtils.GetLocalIp()), udpPort));
                     // Disposing the socket is what ends the receive loop: Receive blocks and does
                     // not watch the token, so cancellation has to close the socket to make the
