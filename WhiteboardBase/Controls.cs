@@ -42,6 +42,12 @@ namespace WhiteboardBase
     /// <summary>A list that raises ItemTap when one of its items is clicked or tapped.</summary>
     public class ListBoxEx : ListBox
     {
+        public ListBoxEx()
+        {
+            // A release the list or an item has already handled still taps the item.
+            AddHandler(Mouse.MouseUpEvent, new MouseButtonEventHandler(OnMouseUp), true);
+        }
+
         public event EventHandler<TapItemEventArgs> ItemTap;
 
         public void ScrollToBottom()
@@ -50,10 +56,9 @@ namespace WhiteboardBase
                 ScrollIntoView(this.Items[this.Items.Count - 1]);
         }
 
-        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        private void OnMouseUp(object sender, MouseButtonEventArgs e)
         {
-            base.OnMouseLeftButtonUp(e);
-            if (ContainerFromElement(this, e.OriginalSource as DependencyObject) is ListBoxItem item)
+            if (e.ChangedButton == MouseButton.Left && ContainerFromElement(this, e.OriginalSource as DependencyObject) is ListBoxItem item)
                 ItemTap?.Invoke(this, new TapItemEventArgs(item));
         }
     }

@@ -40,7 +40,6 @@ namespace WhiteboardBase
 
     public class ADManagerFile : ADManagerItem
     {
-        public long Size { get; set; }
     }
 
     public class ADThumbnail
@@ -51,8 +50,6 @@ namespace WhiteboardBase
     /// <summary>The account signed in to a drive.</summary>
     public class ADUser
     {
-        public string Id { get; set; }
-
         public string Name { get; set; }
     }
 

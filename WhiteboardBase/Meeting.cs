@@ -7,10 +7,6 @@ namespace WhiteboardBase
     {
         public Guid Id { get; set; }
 
-        public string ShortId { get; set; }
-
-        public string Subject { get; set; }
-
         public string ServerUrl { get; set; }
 
         /// <summary>Whether the meeting's local folders go when it is left.</summary>

@@ -35,10 +35,11 @@ namespace ClientVelvevo.Tests
             RmsService.Default.Logout();
             var result = await JoinAsync("JoinToMeeting", Weekly("4321"));
             Assert.Null(result.Error);
-            Assert.Equal("Weekly meeting", result.Result.Subject);
-            Assert.Equal(result.Result.Id, ApplicationManager.Default.CurrentMeeting.Id);
+            var weekly = StandInHost.Server.Rms.Meetings.Single(m => m.ShortId == "123-456-789");
+            Assert.Equal(weekly.Id, result.Result.Id);
+            Assert.Equal(weekly.Id, ApplicationManager.Default.CurrentMeeting.Id);
             Assert.Equal("Guest Ann", ClientMeetingManager.Default.UserNickname);
-            Assert.Contains(StandInHost.Server.Rms.Meetings.Single(m => m.ShortId == "123-456-789").Participants, p => p.Nickname == "Guest Ann");
+            Assert.Contains(weekly.Participants, p => p.Nickname == "Guest Ann");
         }
 
         [Fact]
