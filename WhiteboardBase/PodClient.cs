@@ -123,15 +123,13 @@ namespace WhiteboardBase
                     throw new ServiceException("A404", "Pod not found");
                 if (url.Contains("?"))
                     url = (await (await this.http.GetAsync(url, cancel)).ReadResultAsync<PodInfo>(cancel)).ServerUrl;
+                await TryStopAsync();
                 var connected = await (await this.http.PostAsJsonAsync(url.TrimEnd('/') + "/api/pod/connect", new PodUser
                 {
                     UniqueId = UHWIDEngine.UID,
                     Name = RmsService.Default.User?.DisplayName ?? ApplicationManager.Default.Username
                 }, cancel)).ReadResultAsync<PodInfo>(cancel);
                 cancel.ThrowIfCancellationRequested();
-
-                if (this.IsConnected)
-                    await TryStopAsync();
                 connected.ServerUrl = url;
                 this.pod = connected;
                 this.state = null;
