@@ -163,18 +163,7 @@ namespace WhiteboardBase
             Disconnected(stopped);
         }
 
-        public async Task<List<PodApplication>> TryGetApplicationsAsync()
-        {
-            try
-            {
-                return await (await this.http.GetAsync(Url("apps"))).ReadResultAsync<List<PodApplication>>();
-            }
-            catch (Exception ex)
-            {
-                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
-                return null;
-            }
-        }
+        public Task<List<PodApplication>> TryGetApplicationsAsync() => TryGetAsync<List<PodApplication>>("apps");
 
         public Task<bool> TryStartApplicationAsync(string id) => TrySendAsync("apps/start", new PodApplication { Id = id });
 
@@ -198,18 +187,7 @@ namespace WhiteboardBase
 
         public Task<bool> TryEndSessionAsync() => TrySendAsync("session/end", null);
 
-        public async Task<object> TryGetDeviceInfoAsync()
-        {
-            try
-            {
-                return await (await this.http.GetAsync(Url("device"))).ReadResultAsync<JObject>();
-            }
-            catch (Exception ex)
-            {
-                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
-                return null;
-            }
-        }
+        public async Task<object> TryGetDeviceInfoAsync() => await TryGetAsync<JObject>("device");
 
         public async Task<float> TryGetVolumeAsync() => (await TryReadStateAsync())?.Volume ?? 0;
 
@@ -262,9 +240,16 @@ namespace WhiteboardBase
 
         private async Task<PodState> TryReadStateAsync()
         {
+            var read = await TryGetAsync<PodState>("state");
+            return read == null ? null : Apply(read);
+        }
+
+        /// <summary>Reads what the pod answers at <paramref name="path"/>; null when that fails.</summary>
+        private async Task<T> TryGetAsync<T>(string path) where T : class
+        {
             try
             {
-                return Apply(await (await this.http.GetAsync(Url("state"))).ReadResultAsync<PodState>());
+                return await (await this.http.GetAsync(Url(path))).ReadResultAsync<T>();
             }
             catch (Exception ex)
             {
