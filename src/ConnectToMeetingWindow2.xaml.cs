@@ -119,17 +119,15 @@ namespace ClientVelvevo
             if (string.IsNullOrEmpty(userNickname)) userNickname = ClientMeetingManager.Default.UserNickname;
             if (string.IsNullOrEmpty(userNickname)) userNickname = ApplicationManager.Default.Username;
             this.UserNickname.Text = userNickname;
-            //Si ya hay texto en el campo de la ID de la reunion, se pone el foco en el campo del PIN, en caso contrario en el de la ID de la reunion
-            if (!string.IsNullOrEmpty(this.MeetingId.Text)) this.PIN.Focus();
-            else this.MeetingId.Focus();
             // se ponen los datos de la última reunion
             if (lastServerConnection != null)
             {
-                // This runs after the focus choice above, so the focus was decided before the last
-                // meeting's code was filled in.
                 MeetingId.Text = lastServerConnection.MeetingId;
                 PIN.SetPassword(lastServerConnection.PIN);
             }
+            //Si ya hay texto en el campo de la ID de la reunion, se pone el foco en el campo del PIN, en caso contrario en el de la ID de la reunion
+            if (!string.IsNullOrEmpty(this.MeetingId.Text)) this.PIN.Focus();
+            else this.MeetingId.Focus();
 
             // The app-wide close of the current meeting marks the window as closable, so a join in
             // progress does not block it from closing.

@@ -309,26 +309,27 @@ namespace ClientVelvevo
 
                 // Each saved favourite is re-queried so its listing shows live data; an
                 // unreachable one keeps its stored entry, but only reachable ones are shown, and
-                // entries without an InternalUrl are dropped from the saved list.
+                // entries without an InternalUrl are dropped from the saved list. The probes walk a
+                // copy and replace entries in place, so favourites the user stars, unstars or adds
+                // meanwhile stay as the user left them.
                 if (favoritesPods?.Count > 0)
                 {
-                    List<PodInfo> updatedList = new List<PodInfo>();
-                    foreach (var pod in favoritesPods)
+                    foreach (var pod in favoritesPods.ToList())
                     {
                         if (!string.IsNullOrEmpty(pod.InternalUrl))
                         {
                             PodInfo p = await TryCheckPodAvailability(pod.InternalUrl, cancelToken);
-                            if (p != null)
+                            int index = favoritesPods.IndexOf(pod);
+                            if (p != null && index >= 0)
                             {
                                 p.IsFavorite = true;
-                                updatedList.Add(p);
+                                favoritesPods[index] = p;
                                 PodUrls.Add(p);
                             }
-                            else updatedList.Add(pod);
                         }
+                        else favoritesPods.Remove(pod);
                     }
 
-                    favoritesPods = updatedList;
                     SaveFavoritesPods(this.favoritesPods).Forget(true);
                 }
 

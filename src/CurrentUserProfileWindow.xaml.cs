@@ -104,7 +104,6 @@ namespace ClientVelvevo
                 // A later close will then not treat this value as an unsaved change.
                 RmsService.Default.User.UpdateDate = newDate;
 
-                oldProfileValues.CopyPropertiesFrom(RmsService.Default.User);
                 if (! string.IsNullOrEmpty(lastAvatar))
                 {
                     // After the upload succeeds, the local avatar file is renamed to
@@ -129,9 +128,12 @@ namespace ClientVelvevo
                         }
                     };
                     // The cancel token is not passed here, so the avatar upload keeps running even
-                    // if a newer save is started.
-                    await TryUpdateAvatarAsync(lastAvatar, f);
+                    // if a newer save is started. Once uploaded, the avatar is no longer pending.
+                    if (await TryUpdateAvatarAsync(lastAvatar, f)) lastAvatar = null;
+                    else SetError(LanguageDictionary.Default.GetValue("ErrorRequestFailed"));
                 }
+                // The snapshot follows the upload, so it holds the server's avatar date.
+                oldProfileValues.CopyPropertiesFrom(RmsService.Default.User);
             }
             catch (Exception ex)
             {
@@ -162,7 +164,7 @@ namespace ClientVelvevo
 
             try
             {
-                button.IsHitTestVisible = true;
+                button.IsHitTestVisible = false;
                 var f = new System.Windows.Forms.OpenFileDialog();
                 f.AutoUpgradeEnabled = true;
                 f.Filter = LanguageDictionary.Default.GetValue("ImagesDialogFilter");
@@ -401,14 +403,14 @@ namespace ClientVelvevo
                     ApplicationManager.Default.RmsServerUrl = AppBase.Current.OwnerCustomizations.RmsServerUrl;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {
                 button.IsHitTestVisible = true;
-                // The window closes even if sign-out throws. The exception is dropped without
-                // logging.
+                // The window closes even if sign-out throws; the exception is logged.
                 this.TryClose();
             }
         }

@@ -483,9 +483,9 @@ namespace ClientVelvevo
                     win.Unloaded += (sx, ex) => this.children.Remove(win);
                 }, args: new object[] { p });
             }
-            catch
+            catch (Exception ex)
             {
-
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {
@@ -511,9 +511,9 @@ namespace ClientVelvevo
                     win.Unloaded += (sx, ex) => this.children.Remove(win);
                 }, args: new object[] { p });
             }
-            catch
+            catch (Exception ex)
             {
-
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {
@@ -541,9 +541,9 @@ namespace ClientVelvevo
                     };
                 });
             }
-            catch
+            catch (Exception ex)
             {
-
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {
@@ -587,9 +587,9 @@ namespace ClientVelvevo
                     }, args: new object[] { p });
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {
@@ -615,9 +615,9 @@ namespace ClientVelvevo
                     win.Unloaded += (sx, ex) => this.children.Remove(win);
                 }, args: new object[] { p });
             }
-            catch
+            catch (Exception ex)
             {
-
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {
@@ -643,9 +643,9 @@ namespace ClientVelvevo
                     win.Unloaded += (sx, ex) => this.children.Remove(win);
                 }, args: new object[] { p });
             }
-            catch
+            catch (Exception ex)
             {
-
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {
@@ -693,9 +693,9 @@ namespace ClientVelvevo
                     this.IsClosed = true;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {
@@ -745,9 +745,9 @@ namespace ClientVelvevo
                     win.Unloaded += (sx, ex) => this.children.Remove(win);
                 }, args: new object[] { p });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {
@@ -796,8 +796,9 @@ namespace ClientVelvevo
                 }, args: new object[] { p });
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
             finally
             {

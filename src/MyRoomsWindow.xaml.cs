@@ -95,7 +95,7 @@ namespace ClientVelvevo
                 cancel.Register(() => IsBusy = false, true);
 
                 var result = await RmsRoomsService.Default.GetRoomsAsync(cancel);
-                RoomsList = result != null ? new ObservableCollection<RoomInfo>(result) : null;
+                RoomsList = new ObservableCollection<RoomInfo>(result ?? new List<RoomInfo>());
             }
             catch (Exception ex)
             {
@@ -256,6 +256,7 @@ namespace ClientVelvevo
                     if (delay != null)
                         await Task.Delay(delay.Value, cancel);
                     var remoteResult = await RmsRoomsService.Default.FindUsersAsync(findQuery, cancel);
+                    cancel.ThrowIfCancellationRequested();
 
                     var roomsFromUsers = remoteResult.Select(u => new RoomInfo()
                     {
@@ -380,9 +381,15 @@ namespace ClientVelvevo
 
                 await Messenger.Default.NotifyAsync("AppJoinPlannedMeeting", plannedMeeting, true, onResult, onCompletedFinish, cancel);
             }
-            catch
+            catch (Exception ex)
             {
                 completed = false;
+                if (!(ex is OperationCanceledException))
+                {
+                    ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
+                    ErrorMessage.Text = ex.Message;
+                    ErrorGrid.Visibility = Visibility.Visible;
+                }
             }
             finally
             {

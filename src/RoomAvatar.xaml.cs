@@ -93,12 +93,17 @@ namespace ClientVelvevo
             loadCTS = null;
 
             // Unsubscribes when the control is unloaded. OnUserChanged subscribes again whenever
-            // Room changes.
+            // Room changes, and ChatAvatar_Loaded when the control is loaded again.
             if (Room != null)
                 Room.PropertyChanged -= Room_PropertyChanged;
         }
         void ChatAvatar_Loaded(object sender, RoutedEventArgs e)
         {
+            if (Room != null)
+            {
+                Room.PropertyChanged -= Room_PropertyChanged;
+                Room.PropertyChanged += Room_PropertyChanged;
+            }
             LoadAvatar();
         }
         void Room_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -205,7 +210,7 @@ namespace ClientVelvevo
                             }
 
                             FileUtils.WriteAllBytes(avatarPath, response.Item2);
-                        }).WithCancellation(cancel);
+                        });
                         avatarExists = true;
                     }
 
@@ -235,6 +240,10 @@ namespace ClientVelvevo
                     {
                         avatarImage.Source = null;
                     }
+                }
+                catch (OperationCanceledException) when (cancel.IsCancellationRequested)
+                {
+                    // A newer load or the unload took over, so the picture is left to it.
                 }
                 catch (Exception ex)
                 {
@@ -290,7 +299,7 @@ namespace ClientVelvevo
                     }
 
                     FileUtils.WriteAllBytes(avatarPath, data);
-                }).WithCancellation(cancel);
+                });
             }
             finally
             {

@@ -331,14 +331,12 @@ namespace ClientVelvevo
 			{
 				button.IsHitTestVisible = false;
 
-				// LeaveOrDeleteRoom raises GoBack itself on success. GoBack is raised again here,
-				// including after a failed request.
+				// LeaveOrDeleteRoom raises GoBack itself on success only.
 				if (string.Equals(button.Tag.ToString(), "Leave", StringComparison.OrdinalIgnoreCase))
 				{
 					await LeaveOrDeleteRoom();
 
 					SetVisibleState(VisibleState.Details);
-					GoBack?.Invoke(this, EventArgs.Empty);
 				}
 			}
 			catch (Exception)
@@ -369,8 +367,9 @@ namespace ClientVelvevo
 
 			try
 			{
-				// This sets the button to true rather than false before the dialog opens.
-				button.IsHitTestVisible = true;
+				button.IsHitTestVisible = false;
+				// The room is kept so that a pick outliving it does not land on the next room.
+				RoomInfo room = Room;
 
 				var dg = new System.Windows.Forms.OpenFileDialog();
 				dg.AutoUpgradeEnabled = true;
@@ -399,7 +398,9 @@ namespace ClientVelvevo
 					// started meanwhile aborts this pick before Room.AvatarDate changes.
 					await Task.Run(() => data = FileUtils.ReadAllBytes(filePath)).WithCancellation(cancel);
 
-					lastAvatar = await RoomAvatar.SaveAvatarImageAsync(data, newAvatarDate, false, cancel);
+					string avatarPath = await RoomAvatar.SaveAvatarImageAsync(data, newAvatarDate, false, cancel);
+					if (Room != room) return;
+					lastAvatar = avatarPath;
 
 					Room.AvatarDate = newAvatarDate;
 				}
@@ -493,7 +494,7 @@ namespace ClientVelvevo
 								// of the server avatar date>.png". For example, destination 42
 								// with a date of 1700000000 seconds gives "42_1700000000.png". A
 								// failed rename is only logged and does not fail the save.
-								string newFileName = Path.Combine(Path.GetDirectoryName(myAvatar), Room.DestinationId.ToString() + "_" + avatarDateTime.ToUnixTimeSeconds().ToString() + ".png");
+								string newFileName = Path.Combine(Path.GetDirectoryName(myAvatar), room.DestinationId.ToString() + "_" + avatarDateTime.ToUnixTimeSeconds().ToString() + ".png");
 								await Task.Run(() =>
 								{
 									if (File.Exists(myAvatar))
@@ -711,9 +712,8 @@ namespace ClientVelvevo
 
 				case VisibleState.AddEmail:
 
-					// This checks AddUserCnt rather than AddEmailCnt. The address field is cleared
-					// whenever the add-user panel is not visible.
-					if (AddUserCnt.IsVisible == false)
+					// The address field is cleared only when the add-email panel opens.
+					if (AddEmailCnt.IsVisible == false)
 					{
 						InviteEmail.Text = "";
 					}

@@ -176,14 +176,14 @@ namespace ClientVelvevo
         public DateTimeOffset? AvatarDate
         {
             // For a group with no date of its own, the getter copies the group's avatar date on
-            // first read; GroupInfo must then be set or this read throws.
+            // first read; before GroupInfo is set it gives null.
             get
             {
                 // Once copied, the value stays in the field, so later changes to the group's date
                 // are not seen here.
                 if (_AvatarDate == null && IsGroup)
                 {
-                    _AvatarDate = GroupInfo.AvatarDate;
+                    _AvatarDate = GroupInfo?.AvatarDate;
                 }
                 return _AvatarDate;
             }

@@ -287,6 +287,7 @@ namespace ClientVelvevo
                 || e.Key == Key.Return
                 || e.Key == Key.Back
                 || e.Key == Key.Cancel
+                || e.Key == Key.Delete
                 || e.Key == Key.Insert
                 || e.Key == Key.Prior
                 || e.Key == Key.Next)
@@ -587,8 +588,8 @@ namespace ClientVelvevo
                 TryUpdateVolumeUI(toggleVolume);
 
                 // Subscribing after the initial reads keeps a late initial value from overwriting
-                // a newer pushed change.
-                if (podService != null)
+                // a newer pushed change; a window closed during those reads subscribes nothing.
+                if (podService != null && !liveCTS.IsCancellationRequested)
                 {
                     podService.VolumeChanged += PodService_VolumeChanged;
                     podService.MicrophoneMutedChanged += PodService_MicrophoneMutedChanged;
@@ -646,7 +647,7 @@ namespace ClientVelvevo
                 var sessionState = await TryGetSessionStateAsync();
                 TryUpdateSessionUI(sessionState);
 
-                if (podService != null)
+                if (podService != null && !liveCTS.IsCancellationRequested)
                 {
                     podService.DocumentPresentationChanged += PodService_DocumentPresentationChanged;
                     podService.SessionStateChanged += PodService_SessionStateChanged;

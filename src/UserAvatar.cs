@@ -91,8 +91,8 @@ namespace ClientVelvevo
 
         private CancellationTokenSource loadCTS = null;
         /// <summary>
-        /// Unloading cancels any download in flight and unhooks the user; Loaded runs LoadAvatar
-        /// again if the control returns.
+        /// Unloading cancels any download in flight and unhooks the user; Loaded hooks the user
+        /// and runs LoadAvatar again if the control returns.
         /// </summary>
         private void UserAvatar_Unloaded(object sender, RoutedEventArgs e)
         {
@@ -104,6 +104,11 @@ namespace ClientVelvevo
         }
         private void UserAvatar_Loaded(object sender, RoutedEventArgs e)
         {
+                if (User != null)
+                {
+                    User.PropertyChanged -= User_PropertyChanged;
+                    User.PropertyChanged += User_PropertyChanged;
+                }
                 LoadAvatar();
         }
 
@@ -179,7 +184,7 @@ namespace ClientVelvevo
                                     File.Delete(old);
                                 }
                                 FileUtils.WriteAllBytes(avatarPath, response.Item2);
-                            }).WithCancellation(cancel);
+                            });
                             exists = true;
                         }
                         if (exists)
@@ -199,10 +204,14 @@ namespace ClientVelvevo
                             avatarImage.Source = bmImg;
                         }
                     }
+                    catch (OperationCanceledException) when (cancel.IsCancellationRequested)
+                    {
+                        // A newer load or the unload took over, so the picture is left to it.
+                    }
                     catch (Exception ex)
                     {
-                        // On any failure, including cancellation, the image is cleared and the
-                        // initials and colour stay visible.
+                        // On any other failure the image is cleared and the initials and colour
+                        // stay visible.
                         avatarImage.Source = null;
                         var logger = ServiceLocator.Default.Resolve<ILogger>();
                         if (logger == null) return;
@@ -254,7 +263,7 @@ namespace ClientVelvevo
                         }
                     }
                     FileUtils.WriteAllBytes(avatarPath, data);
-                }).WithCancellation(cancel);
+                });
             }
             finally { locker.TryRelease(); }
             return avatarPath;

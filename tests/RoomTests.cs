@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ClientVelvevo.Services;
+using Newtonsoft.Json;
 using WhiteboardBase;
 using Xunit;
 
@@ -122,6 +123,14 @@ namespace ClientVelvevo.Tests
             Assert.Equal("Forbidden", refused.ErrorCode);
             await Assert.ThrowsAsync<ServiceException>(() => RmsRoomsService.Default.SetChatMeetingDataAsync(asBob, CancellationToken.None));
             Assert.Equal("New Room", (await FindRoomAsync(room.DestinationId)).Name);
+        }
+
+        [Fact]
+        public void GroupRoomWithoutItsGroupYet_IsCopiedAsOpenRoomAsyncCopiesIt()
+        {
+            var room = new RoomInfo { IsGroup = true, Name = "New Room" };
+            var copy = JsonConvert.DeserializeObject<RoomInfo>(JsonConvert.SerializeObject(room));
+            Assert.Null(copy.AvatarDate);
         }
 
         [Fact]
