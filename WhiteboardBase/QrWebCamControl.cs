@@ -94,7 +94,7 @@ namespace WhiteboardBase
             try
             {
                 QrDecodedStarted?.Invoke(this, text);
-                if (type != null && !await AppBase.Current.TryConnetToPodAsync(text, this.liveCTS.Token, ex => QrDecodedError?.Invoke(this, ex)))
+                if (type != null && !await AppBase.Current.TryConnectToPodAsync(text, this.liveCTS.Token, ex => QrDecodedError?.Invoke(this, ex)))
                     type = null;
             }
             finally

@@ -180,7 +180,7 @@ namespace WhiteboardBase
 
         public bool PodCanStartInstantMeeting => ServiceLocator.Default.Resolve<IPodClient>()?.CanStartInstantMeeting ?? true;
 
-        public Task<bool> TryConnetToPodAsync(string url, CancellationToken cancel, Action<Exception> onError)
+        public Task<bool> TryConnectToPodAsync(string url, CancellationToken cancel, Action<Exception> onError)
         {
             var podClient = ServiceLocator.Default.Resolve<IPodClient>();
             return podClient != null ? podClient.TryConnectAsync(url, cancel, onError) : Task.FromResult(false);

@@ -252,7 +252,7 @@ namespace ClientVelvevo
                 }
 
                 System.Exception exception = null;
-                if (await AppBase.Current.TryConnetToPodAsync(pod?.ServerUrl, liveCTS.Token, ex => exception = ex))
+                if (await AppBase.Current.TryConnectToPodAsync(pod?.ServerUrl, liveCTS.Token, ex => exception = ex))
                 {
                     this.TryClose();
                 }
@@ -588,7 +588,7 @@ namespace ClientVelvevo
                     // proximity server url, together with the client type.
                     pin = $"{AppBase.Current.OwnerCustomizations.ProximityServerUrl}?s=r3&k={pin}&t={(int)AppBase.Current.OwnerCustomizations.ClientType}";
 
-                    if (await AppBase.Current.TryConnetToPodAsync(pin, liveCTS.Token, OnConnectionError))
+                    if (await AppBase.Current.TryConnectToPodAsync(pin, liveCTS.Token, OnConnectionError))
                     {
                         Close();
                     }
@@ -628,7 +628,7 @@ namespace ClientVelvevo
 
                     if (!string.IsNullOrEmpty(queryString))
                     {
-                        if (await AppBase.Current.TryConnetToPodAsync(url, liveCTS.Token, OnConnectionError))
+                        if (await AppBase.Current.TryConnectToPodAsync(url, liveCTS.Token, OnConnectionError))
                         {
                             Close();
                         }

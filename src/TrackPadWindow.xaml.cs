@@ -346,8 +346,8 @@ namespace ClientVelvevo
 
             if (taps?.Count > 0)
             {
-                MousePointerDevice mouseDevce = taps[0].InputSource.Device as MousePointerDevice;
-                if (mouseDevce?.PointerType == PointerType.Touch)
+                MousePointerDevice mouseDevice = taps[0].InputSource.Device as MousePointerDevice;
+                if (mouseDevice?.PointerType == PointerType.Touch)
                 {
                     try
                     {
@@ -578,8 +578,8 @@ namespace ClientVelvevo
         {
             try
             {
-                var volumne = await TryGetVolumeAsync();
-                TryUpdateVolumeUI(volumne);
+                var volume = await TryGetVolumeAsync();
+                TryUpdateVolumeUI(volume);
 
                 var toggleMicrophone = await TryGetToggleMicrophoneAsync();
                 TryUpdateMicrophoneUI(toggleMicrophone);
