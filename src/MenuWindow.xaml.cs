@@ -70,11 +70,9 @@ namespace ClientVelvevo
             }
             else
             {
-                int y = 0;
                 var mt = this.BorderCnt.RenderTransform.Value;
-                double centerX = mt.OffsetX;
                 ArtefactAnimator.AddEase(this.BorderCnt.RenderTransform, MatrixTransform.MatrixProperty,
-                    new Matrix { OffsetX = centerX, OffsetY = y }, delay, AnimationTransitions.SineEaseOut);
+                    new Matrix { OffsetX = mt.OffsetX, OffsetY = 0 }, delay, AnimationTransitions.SineEaseOut);
             }
             // Fire the IsClosedChanged event.
             IsClosedChanged?.Invoke(this, EventArgs.Empty);

@@ -358,7 +358,7 @@ namespace ClientVelvevo
                     SharedLink = ApplicationManager.Default.RmsServerUrl.TrimEnd('/') + room.SharedLink
                 };
 
-                Action onCompletedFinish = () =>
+                Action afterBlockingStartedAction = () =>
                 {
                     if (AppBase.Current.IsWhiteboardActive)
                     {
@@ -379,7 +379,7 @@ namespace ClientVelvevo
                     completed = true;
                 };
 
-                await Messenger.Default.NotifyAsync("AppJoinPlannedMeeting", plannedMeeting, true, onResult, onCompletedFinish, cancel);
+                await Messenger.Default.NotifyAsync("AppJoinPlannedMeeting", plannedMeeting, true, onResult, afterBlockingStartedAction, cancel);
             }
             catch (Exception ex)
             {

@@ -35,9 +35,9 @@ namespace ClientVelvevo
 
         static void OnRoomChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            (d as RoomAvatar).OnUserChanged(e);
+            (d as RoomAvatar).OnRoomChanged(e);
         }
-        void OnUserChanged(DependencyPropertyChangedEventArgs e)
+        void OnRoomChanged(DependencyPropertyChangedEventArgs e)
         {
             if (e.OldValue != null)
                 (e.OldValue as RoomInfo).PropertyChanged -= Room_PropertyChanged;
@@ -60,11 +60,11 @@ namespace ClientVelvevo
         {
             InitializeComponent();
 
-            Loaded += ChatAvatar_Loaded;
-            Unloaded += ChatAvatar_Unloaded;
-            SizeChanged += ChatAvatar_SizeChanged;
+            Loaded += RoomAvatar_Loaded;
+            Unloaded += RoomAvatar_Unloaded;
+            SizeChanged += RoomAvatar_SizeChanged;
         }
-        void ChatAvatar_SizeChanged(object sender, SizeChangedEventArgs e)
+        void RoomAvatar_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (e.NewSize.Width > 0 && e.NewSize.Height > 0)
             {
@@ -86,18 +86,18 @@ namespace ClientVelvevo
         }
 
         CancellationTokenSource loadCTS;
-        void ChatAvatar_Unloaded(object sender, RoutedEventArgs e)
+        void RoomAvatar_Unloaded(object sender, RoutedEventArgs e)
         {
             loadCTS?.TryCancel();
             loadCTS?.Dispose();
             loadCTS = null;
 
-            // Unsubscribes when the control is unloaded. OnUserChanged subscribes again whenever
-            // Room changes, and ChatAvatar_Loaded when the control is loaded again.
+            // Unsubscribes when the control is unloaded. OnRoomChanged subscribes again whenever
+            // Room changes, and RoomAvatar_Loaded when the control is loaded again.
             if (Room != null)
                 Room.PropertyChanged -= Room_PropertyChanged;
         }
-        void ChatAvatar_Loaded(object sender, RoutedEventArgs e)
+        void RoomAvatar_Loaded(object sender, RoutedEventArgs e)
         {
             if (Room != null)
             {
@@ -115,7 +115,7 @@ namespace ClientVelvevo
         }
         async void LoadAvatar()
         {
-            // Loads before the control is loaded are skipped. ChatAvatar_Loaded loads again once
+            // Loads before the control is loaded are skipped. RoomAvatar_Loaded loads again once
             // the control is on screen.
             if (!IsLoaded)
                 return;
@@ -149,10 +149,10 @@ namespace ClientVelvevo
             // time within one process. Each channel lies in 120–219, which gives light, mid-range
             // colours that keep dark initials readable.
             var rnd = new System.Random(currentRoom.DestinationId.GetHashCode());
-            var userBrush = new SolidColorBrush(Color.FromRgb((byte)rnd.Next(120, 220), (byte)rnd.Next(120, 220), (byte)rnd.Next(120, 220)));
+            var roomBrush = new SolidColorBrush(Color.FromRgb((byte)rnd.Next(120, 220), (byte)rnd.Next(120, 220), (byte)rnd.Next(120, 220)));
 
             avatarTxt.Text = roomName?.Substring(0, Math.Min(2, roomName?.Length ?? 0)).ToUpper();
-            avatarBg.Background = userBrush;
+            avatarBg.Background = roomBrush;
 
             if (currentRoom.AvatarDate != null)
             {

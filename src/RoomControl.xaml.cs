@@ -628,7 +628,7 @@ namespace ClientVelvevo
 			}
 		}
 
-		public void StopSearchRooms()
+		public void StopSearchUsers()
 		{
 			searchCTS?.TryCancel();
 			searchCTS?.Dispose();
@@ -637,7 +637,7 @@ namespace ClientVelvevo
 
 		private async Task TrySearchUsers(string findQuery, TimeSpan? delay = null)
 		{
-			StopSearchRooms();
+			StopSearchUsers();
 
 			// Searches start only from 3 characters. Shorter text just cancels any pending search
 			// and leaves the previous results in place.
@@ -652,7 +652,7 @@ namespace ClientVelvevo
 					if (delay != null)
 					{
 						// The 500 ms delay debounces typing. Each keystroke cancels the earlier
-						// wait through StopSearchRooms, so only the last query reaches the server.
+						// wait through StopSearchUsers, so only the last query reaches the server.
 						await Task.Delay(delay.Value, cancel);
 					}
 					var userResults = await RmsRoomsService.Default.FindUsersAsync(findQuery, cancel);
