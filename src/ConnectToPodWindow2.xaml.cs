@@ -399,7 +399,7 @@ namespace ClientVelvevo
                                             // Replies can arrive from several broadcasts and
                                             // repeated answers, so entries are de-duplicated by
                                             // ServerUrl, ignoring case.
-                                            if (!PodUrls.Any(kv => string.Equals(kv.ServerUrl, podInfo.ServerUrl, StringComparison.OrdinalIgnoreCase)))
+                                            if (!PodUrls.Any(p => string.Equals(p.ServerUrl, podInfo.ServerUrl, StringComparison.OrdinalIgnoreCase)))
                                                 PodUrls.Add(podInfo);
                                         }, null);
                                     }
@@ -644,12 +644,12 @@ namespace ClientVelvevo
                     {
                         podInfo.IsFavorite = true;
 
-                        if (!PodUrls.Any(kv => string.Equals(kv.ServerUrl, podInfo.ServerUrl, StringComparison.OrdinalIgnoreCase)))
+                        if (!PodUrls.Any(p => string.Equals(p.ServerUrl, podInfo.ServerUrl, StringComparison.OrdinalIgnoreCase)))
                             PodUrls.Add(podInfo);
 
                         // favoritesPods is only set once SearchPodAsync has loaded it, so this
                         // relies on that load having finished.
-                        if (!favoritesPods.Any(kv => string.Equals(kv.ServerUrl, podInfo.ServerUrl, StringComparison.OrdinalIgnoreCase)))
+                        if (!favoritesPods.Any(p => string.Equals(p.ServerUrl, podInfo.ServerUrl, StringComparison.OrdinalIgnoreCase)))
                         {
                             favoritesPods.Add(podInfo);
                             SaveFavoritesPods(favoritesPods).Forget(false);

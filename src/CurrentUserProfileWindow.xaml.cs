@@ -110,7 +110,7 @@ namespace ClientVelvevo
                     // "<UserId>_<unix seconds>.png" using the server's date. For example, user 42
                     // at 1700000000 becomes "42_1700000000.png". Failures are only logged, so the
                     // upload still counts as done.
-                    Func<DateTimeOffset, Task> f = async (newAvatarDate) =>
+                    Func<DateTimeOffset, Task> renameAvatarFile = async (newAvatarDate) =>
                     {
                         try
                         {
@@ -129,7 +129,7 @@ namespace ClientVelvevo
                     };
                     // The cancel token is not passed here, so the avatar upload keeps running even
                     // if a newer save is started. Once uploaded, the avatar is no longer pending.
-                    if (await TryUpdateAvatarAsync(lastAvatar, f)) lastAvatar = null;
+                    if (await TryUpdateAvatarAsync(lastAvatar, renameAvatarFile)) lastAvatar = null;
                     else SetError(LanguageDictionary.Default.GetValue("ErrorRequestFailed"));
                 }
                 // The snapshot follows the upload, so it holds the server's avatar date.
@@ -165,12 +165,12 @@ namespace ClientVelvevo
             try
             {
                 button.IsHitTestVisible = false;
-                var f = new System.Windows.Forms.OpenFileDialog();
-                f.AutoUpgradeEnabled = true;
-                f.Filter = LanguageDictionary.Default.GetValue("ImagesDialogFilter");
-                if (f.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                var dialog = new System.Windows.Forms.OpenFileDialog();
+                dialog.AutoUpgradeEnabled = true;
+                dialog.Filter = LanguageDictionary.Default.GetValue("ImagesDialogFilter");
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    var filePath = f.FileName;
+                    var filePath = dialog.FileName;
 
                     System.IO.FileInfo info = new System.IO.FileInfo(filePath);
 
@@ -320,10 +320,10 @@ namespace ClientVelvevo
                 {
                     // The QR image is built from the provider's deep link. The encoded secret is
                     // shown next to it for manual entry.
-                    var generate_qr_str = Utils.QRCodeGenerate(providerInfo.ProviderSetup.DeepLink, true);
+                    var qrCodeUri = Utils.QRCodeGenerate(providerInfo.ProviderSetup.DeepLink, true);
                     this.QrProviderCnt.DataContext = new QrProviderInfo
                     {
-                        Image = await ImageUtils.GetBitmapImageFromUriAsync(new Uri(generate_qr_str)),
+                        Image = await ImageUtils.GetBitmapImageFromUriAsync(new Uri(qrCodeUri)),
                         
                         EncodedSecret = providerInfo.ProviderSetup.EncodedSecret
                     };

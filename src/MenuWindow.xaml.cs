@@ -253,11 +253,11 @@ namespace ClientVelvevo
         {
             var monitor = SystemUtils.GetMonitorFromWindow(IntPtr.Zero);
             var dpi = SystemUtils.GetDpiForMonitor(monitor.hmonitor);
-            int h = (int)(this.Height / dpi.dpiY);
-            int f = SWP_NOOWNERZORDER | SWP_NOACTIVATE | SWP_NOZORDER | SWP_NOSIZE;
-            int z = SWP_NOOWNERZORDER | SWP_NOACTIVATE | SWP_NOZORDER | SWP_NOMOVE;
-            SystemUtils.SetWindowPos(this.Handle, 0, monitor.monitorInfo.WorkArea.Left, monitor.monitorInfo.WorkArea.Top, 0, 0, f);
-            SystemUtils.SetWindowPos(this.Handle, 0, 0, 0, monitor.monitorInfo.WorkArea.Width, h, z);
+            int height = (int)(this.Height / dpi.dpiY);
+            int moveFlags = SWP_NOOWNERZORDER | SWP_NOACTIVATE | SWP_NOZORDER | SWP_NOSIZE;
+            int sizeFlags = SWP_NOOWNERZORDER | SWP_NOACTIVATE | SWP_NOZORDER | SWP_NOMOVE;
+            SystemUtils.SetWindowPos(this.Handle, 0, monitor.monitorInfo.WorkArea.Left, monitor.monitorInfo.WorkArea.Top, 0, 0, moveFlags);
+            SystemUtils.SetWindowPos(this.Handle, 0, 0, 0, monitor.monitorInfo.WorkArea.Width, height, sizeFlags);
         }
 
         private void ActivateApplicationCommands()

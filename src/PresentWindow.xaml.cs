@@ -31,7 +31,7 @@ namespace ClientVelvevo
 
         private Point callingPoint;
 
-        private FileManager fmg;
+        private FileManager fileManager;
 
         private IPodClient podService;
 
@@ -80,7 +80,7 @@ namespace ClientVelvevo
 
             // Stays busy until the file manager reports its root folder loaded.
             IsBusy = true;
-            fmg = new FileManager
+            fileManager = new FileManager
             {
                 MultiSelectEnabled = false,
                 IsDragOutEnabled = false,
@@ -91,12 +91,12 @@ namespace ClientVelvevo
                 AllowedExtensions = new string[] { }
             };
 
-            fmg.RootFolderLoaded += (sx, ex) =>
+            fileManager.RootFolderLoaded += (sx, ex) =>
             {
                 IsBusy = false;
             };
 
-            fmg.ItemsSelected += async (sx, items) =>
+            fileManager.ItemsSelected += async (sx, items) =>
             {
                 // Multi-select is off, so only the first selected item is opened. The
                 // null-conditional treats a null list as empty.
@@ -105,7 +105,7 @@ namespace ClientVelvevo
                     await TryOpenFileAsync(items[0] as ADManagerFile);
                 }
             };
-            this.ContentPanel.Child = fmg;
+            this.ContentPanel.Child = fileManager;
         }
 
         private async void ConnectButton_Click(object sender, RoutedEventArgs e)
@@ -133,8 +133,8 @@ namespace ClientVelvevo
             }
 
             // show the provider's root folder
-            this.fmg.ViewModel.SelectedRootFolder =
-                this.fmg.ViewModel.RootFolders.FirstOrDefault(f =>
+            this.fileManager.ViewModel.SelectedRootFolder =
+                this.fileManager.ViewModel.RootFolders.FirstOrDefault(f =>
                 f.FolderType == FolderType.DriveProvider && Equals(f.TypeOptions, providerType));
             // show content browser
             this.FilesSelectorCnt.Tag = providerType;
@@ -266,7 +266,7 @@ namespace ClientVelvevo
                 // Relies on TryOpenFileAsync having put exactly one item in SelectedItems. An
                 // empty list throws here and only gets logged, and a non-file item makes the cast
                 // fail.
-                var file = (ADManagerFile)this.fmg.SelectedItems[0];
+                var file = (ADManagerFile)this.fileManager.SelectedItems[0];
 
                 // With no pod client the session start is skipped, but the track pad still opens
                 // and the window still closes.
@@ -358,7 +358,7 @@ namespace ClientVelvevo
                 this.FilePreviewImage.ImageUri = null;
 
                 IsBusy = true;
-                var file = (ADManagerFile)this.fmg.SelectedItems[0];
+                var file = (ADManagerFile)this.fileManager.SelectedItems[0];
                 if (podService != null)
                 {
                     switch (file.DriveProviderType)
@@ -449,8 +449,8 @@ namespace ClientVelvevo
 
                 // Replaces the selection so that Present and Collaborate always use this item as
                 // SelectedItems[0].
-                fmg.SelectedItems.Clear();
-                fmg.SelectedItems.Add(item);
+                fileManager.SelectedItems.Clear();
+                fileManager.SelectedItems.Add(item);
 
                 ADThumbnail thumbnail = null;
                 switch (item.DriveProviderType)

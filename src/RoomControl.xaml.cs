@@ -371,16 +371,16 @@ namespace ClientVelvevo
 				// The room is kept so that a pick outliving it does not land on the next room.
 				RoomInfo room = Room;
 
-				var dg = new System.Windows.Forms.OpenFileDialog();
-				dg.AutoUpgradeEnabled = true;
-				dg.Filter = LanguageDictionary.Default.GetValue("ImagesDialogFilter");
-				if (dg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+				var dialog = new System.Windows.Forms.OpenFileDialog();
+				dialog.AutoUpgradeEnabled = true;
+				dialog.Filter = LanguageDictionary.Default.GetValue("ImagesDialogFilter");
+				if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 				{
-					string filePath = dg.FileName;
+					string filePath = dialog.FileName;
 
-					FileInfo f = new FileInfo(filePath);
+					FileInfo fileInfo = new FileInfo(filePath);
 					// The limit is 1 MiB (1048576 bytes). The message shows it as "1024 Kb".
-					if (f.Length > 1024 * 1024)
+					if (fileInfo.Length > 1024 * 1024)
 					{
 						var fileSize = $"{1024} Kb";
 
