@@ -113,7 +113,7 @@ namespace ClientVelvevo
             base.OnLoaded();
             MousePointerDevice.RegisterEvents(this.MainGrid);
             //Se rellena el campo del nombre del usuario con el usuario registrado o con el utlimo nombre introducido, si no hay usuario registrado
-            var userNickname = (RmsService.Default.User as RmsUserBase)?.NickName;
+            var userNickname = RmsService.Default.User?.NickName;
             // The name is chosen in order: registered user's nickname, then the last nickname used
             // in a meeting, then the application username.
             if (string.IsNullOrEmpty(userNickname)) userNickname = ClientMeetingManager.Default.UserNickname;
@@ -261,7 +261,7 @@ namespace ClientVelvevo
                 };
 
                 // La primera vez que muestra el blocking la pantalla queda "visible" detrás por lo que se pone oculta mientras tiene la ventana de espera, una vez mostrado el blocking, se pone invisible y ya lo dejapara cuando se cierra
-                Action afterBlockingStartedAction = () => { if (AppBase.Current.IsWhiteboardActive) this.Visibility = System.Windows.Visibility.Hidden; };
+                Action afterBlockingStartedAction = () => { if (AppBase.Current.IsWhiteboardActive) this.Visibility = Visibility.Hidden; };
                 Action<ActionResult<Meeting>> completeAction = (resultAction) =>
                 {
                     var error = resultAction.Error;

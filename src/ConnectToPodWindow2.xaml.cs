@@ -213,8 +213,7 @@ namespace ClientVelvevo
                 await Task.Delay(AppBase.ClickAnimationTime);
                 if (isClosing) return;
 
-                object dataContext = (sender as FrameworkElement)?.DataContext;
-                PodInfo pod = dataContext as PodInfo;
+                PodInfo pod = button?.DataContext as PodInfo;
 
                 // Pods with BLE proximity need a working Bluetooth radio, so a missing or
                 // switched-off radio is reported before any connect attempt.

@@ -291,7 +291,7 @@ namespace ClientVelvevo
                 this.IsBusy = true;
                 // Each button's DataContext is the MfaProviderInfo item from the list that
                 // ButtonUserSecurity_Click loaded.
-                var providerInfo = ((sender as FrameworkElement).DataContext as MfaProviderInfo);
+                var providerInfo = (sender as FrameworkElement).DataContext as MfaProviderInfo;
 
                 // Показать backup codes
                 if (providerInfo.IsBackupCode)

@@ -179,7 +179,7 @@ namespace ClientVelvevo
                 }
                 else
                 {
-                    syncToCorrectPosition?.Invoke();
+                    syncToCorrectPosition();
                 }
 
                 e.Handled = true;
@@ -235,8 +235,7 @@ namespace ClientVelvevo
                 return;
             }
             uint wdExStyle = SystemUtils.GetWindowLong(hwnd, GWL_EXSTYLE);
-            uint wsExtToolWin = WS_EX_TOOLWINDOW;
-            uint wdExStyleNew = wdExStyle | wsExtToolWin;
+            uint wdExStyleNew = wdExStyle | WS_EX_TOOLWINDOW;
             if (wdExStyle != wdExStyleNew)
             {
                 SystemUtils.SetWindowLong(hwnd, GWL_EXSTYLE, wdExStyleNew);
@@ -812,11 +811,9 @@ namespace ClientVelvevo
         private Point CalculateChildPosition(object sender)
         {
             // calculate the start position according to the position of button
-            var h = this.BorderCnt.ActualHeight;
-            double y = h + 10;
+            double y = this.BorderCnt.ActualHeight + 10;
             var x = sender is FrameworkElement fe ? fe.GetBounds(this).Center().X : 0.0;
-            var p = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice.Transform(new Point(x, y));
-            return p;
+            return PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice.Transform(new Point(x, y));
         }
     }
 }

@@ -74,7 +74,7 @@ namespace ClientVelvevo
 
         private void StopClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            e.Cancel = (!userClosed);
+            e.Cancel = !userClosed;
         }
 
         void ForceClose()
@@ -175,8 +175,7 @@ namespace ClientVelvevo
 
                 if (!currentRoom.IsGroup && currentRoom.SingleUserInfo == null)
                 {
-                    var result = await RmsRoomsService.Default.GetUserProfileAsync(currentRoom.DestinationId);
-                    currentRoom.SingleUserInfo = result;
+                    currentRoom.SingleUserInfo = await RmsRoomsService.Default.GetUserProfileAsync(currentRoom.DestinationId);
                 }
                 if (currentRoom.DestinationId != Guid.Empty)
                 {
@@ -236,7 +235,7 @@ namespace ClientVelvevo
         private async Task TrySearchRooms(string findQuery, TimeSpan? delay = null)
         {
             //Se la stringa cercata è nulla o vuota ritorno alla lista RoomsList
-            if (string.IsNullOrEmpty(findQuery) || findQuery.Length < 1)
+            if (string.IsNullOrEmpty(findQuery))
             {
                 StopAndClearSearchUsers();
                 return;
@@ -527,8 +526,7 @@ namespace ClientVelvevo
 
         private async void RoomControl_ConnectToThisRoom(object sender, ParamEventArgs<RoomInfo> e)
         {
-            RoomInfo room = e.Parameter;
-            await ConnectToRoomAsync(room);
+            await ConnectToRoomAsync(e.Parameter);
         }
 
         private void RoomControl_ErrorOccurred(object sender, ParamEventArgs<string> e)

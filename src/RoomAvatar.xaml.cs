@@ -124,7 +124,6 @@ namespace ClientVelvevo
             // cannot overwrite the picture of a newer room or date.
             loadCTS?.TryCancel();
             loadCTS?.Dispose();
-            loadCTS = null;
             loadCTS = new CancellationTokenSource();
             var cancel = loadCTS.Token;
 

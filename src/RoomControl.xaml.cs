@@ -382,7 +382,7 @@ namespace ClientVelvevo
 					// The limit is 1 MiB (1048576 bytes). The message shows it as "1024 Kb".
 					if (fileInfo.Length > 1024 * 1024)
 					{
-						var fileSize = $"{1024} Kb";
+						var fileSize = "1024 Kb";
 
 						string message = string.Format(LanguageDictionary.Default.GetValue("MaxFileSizeExceeded"), fileSize);
 						ErrorMessage.Text = message;
@@ -641,8 +641,7 @@ namespace ClientVelvevo
 
 			// Searches start only from 3 characters. Shorter text just cancels any pending search
 			// and leaves the previous results in place.
-			if (!string.IsNullOrEmpty(findQuery)
-				&& (findQuery?.Length >= 3))
+			if (findQuery?.Length >= 3)
 			{
 				searchCTS = new CancellationTokenSource();
 				var cancel = searchCTS.Token;

@@ -153,7 +153,6 @@ namespace ClientVelvevo
 		private async void ButtonRmsConnection_Click(object sender, RoutedEventArgs e)
 		{
 			var button = sender as FrameworkElement;
-			var buttonText = button?.FindRecursiveChild<TextBlock>();
 
 			// A new attempt cancels the previous one first. The old attempt's registered callback
 			// then restores its button and the busy flag, and its finally block skips that reset
@@ -178,7 +177,7 @@ namespace ClientVelvevo
 				this.Completed = false;
 
 				// Whitespace-only input counts as missing.
-				if (string.IsNullOrEmpty(this.email.Text) || string.IsNullOrWhiteSpace(this.email.Text))
+				if (string.IsNullOrWhiteSpace(this.email.Text))
 				{
 					errorEmail.Visibility = Visibility.Visible;
 					this.email.BorderBrush = Converter.ToColorBrush(Colors.Red);
@@ -255,7 +254,6 @@ namespace ClientVelvevo
 		private async void ConnectWithButtonEx_Click(object sender, RoutedEventArgs e)
 		{
 			var button = sender as FrameworkElement;
-			var buttonText = button?.FindRecursiveChild<TextBlock>();
 
 			this.connectCTS?.TryCancel();
 			this.connectCTS?.Dispose();
@@ -380,9 +378,7 @@ namespace ClientVelvevo
 
 				var providerInfo = button.DataContext as MfaProviderChallenge;
 
-				// The challenge is read as its base MfaProvider to get the delivery type that is
-				// sent with the token.
-				await RmsService.Default.RequireMfaCodeAsync(providerInfo.MfaToken, ((MfaProvider)providerInfo).ProviderType, cancel);
+				await RmsService.Default.RequireMfaCodeAsync(providerInfo.MfaToken, providerInfo.ProviderType, cancel);
 
 				mfaCodeContainer.DataContext = providerInfo;
 				mfaCodeContainer.Visibility = Visibility.Visible;

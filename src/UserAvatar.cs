@@ -104,12 +104,12 @@ namespace ClientVelvevo
         }
         private void UserAvatar_Loaded(object sender, RoutedEventArgs e)
         {
-                if (User != null)
-                {
-                    User.PropertyChanged -= User_PropertyChanged;
-                    User.PropertyChanged += User_PropertyChanged;
-                }
-                LoadAvatar();
+            if (User != null)
+            {
+                User.PropertyChanged -= User_PropertyChanged;
+                User.PropertyChanged += User_PropertyChanged;
+            }
+            LoadAvatar();
         }
 
         /// <summary>
@@ -127,7 +127,6 @@ namespace ClientVelvevo
                 return;
             loadCTS?.TryCancel();
             loadCTS?.Dispose();
-            loadCTS = null;
             loadCTS = new CancellationTokenSource();
             CancellationToken cancel = loadCTS.Token;
             RmsUserBase currentUser = User;
@@ -146,7 +145,7 @@ namespace ClientVelvevo
                 userName = System.Text.RegularExpressions.Regex.Replace(userName, "[^A-Za-z0-9]", "");
                 // The colour is seeded from the user id's hash, so a user keeps the same colour in
                 // every avatar during a run; each channel lies in 120 to 219.
-                var r = new Random((currentUser.UserId).GetHashCode());
+                var r = new Random(currentUser.UserId.GetHashCode());
                 var userColor = new SolidColorBrush(Color.FromRgb((byte)r.Next(120, 220), (byte)r.Next(120, 220), (byte)r.Next(120, 220)));
                 avatarTxt.Text = userName?.Substring(0, Math.Min(2, userName?.Length ?? 0)).ToUpper();
                 avatarBg.Background = userColor;
@@ -158,7 +157,7 @@ namespace ClientVelvevo
                     var fileName = avatarId + "_" + currentUser.AvatarDate.Value.ToUnixTimeSeconds().ToString() + ".png";
                     var storageFolder = FileUtils.GetAbsolutePath(StorageFolder ?? "{Temp}");
                     var avatarPath = Path.Combine(storageFolder, fileName);
-                    SingleSemaphore locker = lockerFiles.GetOrAdd(currentUser.UserId.ToString().ToLower(), new Func<string, SingleSemaphore>((key) => new SingleSemaphore()));
+                    SingleSemaphore locker = lockerFiles.GetOrAdd(currentUser.UserId.ToLower(), key => new SingleSemaphore());
                     try
                     {
                         // If cancelled while waiting for the lock, the method returns without
@@ -240,11 +239,11 @@ namespace ClientVelvevo
         /// </summary>
         public async Task<string> SaveAvatarImageAsync(byte[] data, DateTimeOffset avatarDate, bool deleteOld, CancellationToken cancel = default)
         {
-            string avatarId = User == null ? "newUserAvatar" : User.UserId.ToString();
+            string avatarId = User == null ? "newUserAvatar" : User.UserId;
             var fileName = avatarId + "_" + avatarDate.ToUnixTimeSeconds().ToString() + ".png";
             var storageFolder = FileUtils.GetAbsolutePath(StorageFolder ?? "{Temp}");
             var avatarPath = Path.Combine(storageFolder, fileName);
-            SingleSemaphore locker = lockerFiles.GetOrAdd(avatarId.ToLower(), new Func<string, SingleSemaphore>((key) => new SingleSemaphore()));
+            SingleSemaphore locker = lockerFiles.GetOrAdd(avatarId.ToLower(), key => new SingleSemaphore());
             await locker.WaitAsync(cancel);
             try
             {
