@@ -142,7 +142,7 @@ namespace ClientVelvevo
             base.OnUnloaded();
             // The handler is detached here too, in case the window unloads while a join is still
             // attached to Closing.
-            this.Closing -= StopClosing; ;
+            this.Closing -= StopClosing;
             Messenger.Default.UnregisterAction(this);
             // Cancels any join in progress, which also clears IsBusy through the token callback.
             this.StopAllPendingActions();

@@ -189,23 +189,23 @@ namespace ClientVelvevo
                 // fallback SelectRootFolder uses.
                 bool isGoogle = Equals(FilesSelectorCnt.Tag, GoogleDriveService.Default.Name);
                 if (e.Data.GetDataPresent(DataFormats.FileDrop))
+                {
+                    string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
+                    // Files upload one after another into the provider's current SelectedItem
+                    // folder. A failure stops the loop and skips the reload, and the catch
+                    // below logs it.
+                    foreach (string f in files)
                     {
-                        string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
-                        // Files upload one after another into the provider's current SelectedItem
-                        // folder. A failure stops the loop and skips the reload, and the catch
-                        // below logs it.
-                        foreach (string f in files)
-                        {
-                            if (isGoogle)
-                            {
-                                await GoogleDriveService.Default.TryUploadFileAsync(GoogleDriveService.Default.SelectedItem, f, liveCTS.Token);
-                            }
-                            else
-                            {
-                                await O365Service.Default.TryUploadFileAsync(O365Service.Default.SelectedItem, f, liveCTS.Token);
-                            }
-                        }
                         if (isGoogle)
+                        {
+                            await GoogleDriveService.Default.TryUploadFileAsync(GoogleDriveService.Default.SelectedItem, f, liveCTS.Token);
+                        }
+                        else
+                        {
+                            await O365Service.Default.TryUploadFileAsync(O365Service.Default.SelectedItem, f, liveCTS.Token);
+                        }
+                    }
+                    if (isGoogle)
                     {
                         await GoogleDriveService.Default.ReloadCurrentItemsAsync();
                         // Only a single dropped file is opened automatically. It is found by file
