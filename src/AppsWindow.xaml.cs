@@ -21,7 +21,7 @@ namespace ClientVelvevo
         /// IsBusy can be set only from inside this window; outside code may only read or bind to
         /// it.
         /// </summary>
-        public static readonly DependencyPropertyKey IsBusyPropertyKey = DependencyProperty.RegisterReadOnly("IsBusy", typeof(bool), typeof(AppsWindow), new FrameworkPropertyMetadata((bool)false, FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange | FrameworkPropertyMetadataOptions.AffectsRender));
+        public static readonly DependencyPropertyKey IsBusyPropertyKey = DependencyProperty.RegisterReadOnly("IsBusy", typeof(bool), typeof(AppsWindow), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange | FrameworkPropertyMetadataOptions.AffectsRender));
         public static readonly DependencyProperty IsBusyProperty = IsBusyPropertyKey.DependencyProperty;
 
         public ObservableCollection<PodApplication> AppsList

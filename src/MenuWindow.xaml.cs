@@ -377,8 +377,8 @@ namespace ClientVelvevo
                 return;
             }
             var point = SystemUtils.GetCursorPos(this.MainGrid);
-            bool isOnBorder = this.MainGrid.IsPointOverElement(point);
-            if (!isOnBorder)
+            bool isOnGrid = this.MainGrid.IsPointOverElement(point);
+            if (!isOnGrid)
             {
                 // A click inside an open child window falls outside the grid, so the menu must not
                 // close while children is non-empty.

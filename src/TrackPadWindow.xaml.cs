@@ -382,10 +382,10 @@ namespace ClientVelvevo
         private void PresentButtonEx_Click(object sender, RoutedEventArgs e)
         {
             // Sends Win+K to the local machine through InputInteractor, not to the pod.
-            InputInteractor.SendKeyCode((int)KeyInterop.VirtualKeyFromKey(Key.K),
+            InputInteractor.SendKeyCode(KeyInterop.VirtualKeyFromKey(Key.K),
                 new List<int>
                 {
-                    (int)KeyInterop.VirtualKeyFromKey(Key.LWin)
+                    KeyInterop.VirtualKeyFromKey(Key.LWin)
                 });
         }
 
